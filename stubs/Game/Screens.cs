@@ -106,6 +106,13 @@ public class InventoryGui : MonoBehaviour
 
     private void Awake() => instance = this;
 
+    // The host hands over the player grid after AddComponent, so its slots are wired to the handlers here.
+    private void Start()
+    {
+        m_playerGrid.m_onSelected = OnSelectedItem;
+        m_playerGrid.m_onRightClick = OnRightClickItem;
+    }
+
     private void OnDestroy()
     {
         if (instance == this) instance = null;
