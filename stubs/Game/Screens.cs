@@ -240,60 +240,36 @@ public class MessageHud : MonoBehaviour
     }
 }
 
-/// <summary>The game's windows that take the keyboard: each is open or not, and the chat has focus or not.</summary>
-public class Chat : MonoBehaviour
+/// <summary>A window of the game that takes the keyboard while it is open (the chat: while it has focus).</summary>
+public abstract class GameWindow<T> : MonoBehaviour where T : GameWindow<T>
 {
-    public static Chat instance;
-    public bool m_focused;
+    public static T instance;
+    public bool m_visible;
 
-    private void Awake() => instance = this;
+    private void Awake() => instance = (T)this;
+    public static bool IsVisible() => instance != null && instance.m_visible;
+}
+
+public class Chat : GameWindow<Chat>
+{
+    public bool m_focused;
     public bool HasFocus() => m_focused;
 }
 
-public class Console : MonoBehaviour
-{
-    public static Console instance;
-    public bool m_visible;
+public class Console : GameWindow<Console> { }
 
-    private void Awake() => instance = this;
-    public static bool IsVisible() => instance != null && instance.m_visible;
+public class Menu : GameWindow<Menu> { }
+
+public class TextInput : GameWindow<TextInput> { }
+
+public class TextViewer : GameWindow<TextViewer>
+{
+    public new bool IsVisible() => m_visible;
 }
 
-public class Menu : MonoBehaviour
+public class StoreGui : GameWindow<StoreGui>
 {
-    public static Menu instance;
-    public bool m_visible;
-
-    private void Awake() => instance = this;
-    public static bool IsVisible() => instance != null && instance.m_visible;
-}
-
-public class TextInput : MonoBehaviour
-{
-    public static TextInput instance;
-    public bool m_visible;
-
-    private void Awake() => instance = this;
-    public static bool IsVisible() => instance != null && instance.m_visible;
-}
-
-public class TextViewer : MonoBehaviour
-{
-    public static TextViewer instance;
-    public bool m_visible;
-
-    private void Awake() => instance = this;
-    public bool IsVisible() => m_visible;
-}
-
-public class StoreGui : MonoBehaviour
-{
-    public static StoreGui instance;
     public ItemDrop m_coinPrefab;
-    public bool m_visible;
-
-    private void Awake() => instance = this;
-    public static bool IsVisible() => instance != null && instance.m_visible;
 
     /// <summary>Sells the first item the trader will buy from the local player's inventory for its value in coins.</summary>
     public void SellItem()
