@@ -18,7 +18,7 @@ public interface Interactable
 
 public class Character : MonoBehaviour
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned }
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, MountainMonsters, Boss, Dverger, PlayerSpawned }
 
     private static readonly List<Character> s_characters = new List<Character>();
 
@@ -148,13 +148,8 @@ public class Humanoid : Character
             case ItemDrop.ItemData.ItemType.Legs: Swap(ref m_legItem, item); break;
             case ItemDrop.ItemData.ItemType.Shoulder: Swap(ref m_shoulderItem, item); break;
             case ItemDrop.ItemData.ItemType.Trinket: Swap(ref m_trinketItem, item); break;
-            case ItemDrop.ItemData.ItemType.Shield:
             case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft: Swap(ref m_leftItem, item); break;
-            case ItemDrop.ItemData.ItemType.OneHandedWeapon:
-            case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
-            case ItemDrop.ItemData.ItemType.Bow:
-            case ItemDrop.ItemData.ItemType.Tool:
-            case ItemDrop.ItemData.ItemType.Torch: Swap(ref m_rightItem, item); break;
+            case ItemDrop.ItemData.ItemType.OneHandedWeapon: Swap(ref m_rightItem, item); break;
             default: return false;
         }
         return true;
@@ -240,7 +235,6 @@ public class Player : Humanoid
     public override bool IsPlayer() => true;
     public override Skills GetSkills() => m_skills;
     public string GetPlayerName() => m_playerName;
-    public void SetPlayerName(string name) => m_playerName = name;
     public long GetPlayerID() => m_playerID;
     public void SetPlayerID(long id, string name) { m_playerID = id; m_playerName = name; }
     public bool InIntro() => m_intro;
@@ -413,8 +407,8 @@ public class Skills : MonoBehaviour
 {
     public enum SkillType
     {
-        None = 0, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, ElementalMagic, BloodMagic, Unarmed,
-        Pickaxes, WoodCutting, Crossbows, Jump, Sneak, Run, Swim, Fishing, Cooking, Farming, Crafting, Ride, All = 999,
+        None = 0, Swords, Knives, Clubs, Spears, Blocking, Axes, Bows, ElementalMagic, BloodMagic, Unarmed,
+        Pickaxes, Sneak, Swim, Fishing, Cooking, Farming, All = 999,
     }
 
     private readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();
@@ -449,7 +443,7 @@ public class HitData
     [Flags]
     public enum DamageType { Blunt = 1, Slash = 2, Pierce = 4, Chop = 8, Pickaxe = 16, Fire = 32, Frost = 64, Lightning = 128, Poison = 256, Spirit = 512 }
 
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak }
+    public enum DamageModifier { Normal, Resistant }
 
     public struct DamageModPair
     {
@@ -466,24 +460,11 @@ public class HitData
             if (pairs == null) return;
             m_mods ??= new Dictionary<DamageType, DamageModifier>();
             foreach (DamageModPair p in pairs)
-                // A stronger modifier does not give way to a weaker one.
-                if (!m_mods.TryGetValue(p.m_type, out DamageModifier old) || Factor(p.m_modifier) < Factor(old)) m_mods[p.m_type] = p.m_modifier;
+                if (p.m_modifier != DamageModifier.Normal) m_mods[p.m_type] = p.m_modifier;
         }
 
-        public float FactorOf(DamageType type) => m_mods != null && m_mods.TryGetValue(type, out DamageModifier m) ? Factor(m) : 1f;
-
-        private static float Factor(DamageModifier m)
-        {
-            switch (m)
-            {
-                case DamageModifier.Resistant: return 0.5f;
-                case DamageModifier.VeryResistant: return 0.25f;
-                case DamageModifier.Weak: return 1.5f;
-                case DamageModifier.VeryWeak: return 2f;
-                case DamageModifier.Immune: return 0f;
-                default: return 1f;
-            }
-        }
+        // A resistance halves the damage of its type.
+        public float FactorOf(DamageType type) => m_mods != null && m_mods.ContainsKey(type) ? 0.5f : 1f;
     }
 
     public struct DamageTypes
@@ -491,19 +472,12 @@ public class HitData
         public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
 
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
-
-        public void Modify(float multiplier)
-        {
-            m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier; m_chop *= multiplier;
-            m_pickaxe *= multiplier; m_fire *= multiplier; m_frost *= multiplier; m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
-        }
     }
 
     public DamageTypes m_damage;
     public Vector3 m_point;
     public Vector3 m_dir;
     public float m_pushForce;
-    public Skills.SkillType m_skill;
     private Character m_attacker;
 
     public void SetAttacker(Character attacker) => m_attacker = attacker;

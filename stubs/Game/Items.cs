@@ -17,9 +17,8 @@ public class ItemDrop : MonoBehaviour
     {
         public enum ItemType
         {
-            None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7, Ammo = 9,
-            Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16, Shoulder = 17,
-            Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24,
+            Material = 1, Consumable = 2, OneHandedWeapon = 3, Helmet = 6, Chest = 7, Customization = 10, Legs = 11, Misc = 16, Shoulder = 17,
+            TwoHandedWeaponLeft = 22, Trinket = 24,
         }
 
         [Serializable]
@@ -260,7 +259,6 @@ public class CookingStation : MonoBehaviour
     public class ItemConversion
     {
         public ItemDrop m_from, m_to;
-        public float m_cookTime = 10f;
     }
 
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
@@ -272,7 +270,6 @@ public class Fermenter : MonoBehaviour
     public class ItemConversion
     {
         public ItemDrop m_from, m_to;
-        public int m_producedItems = 6;
     }
 
     public List<ItemConversion> m_conversion = new List<ItemConversion>();

@@ -31,7 +31,6 @@ public class ZNet : MonoBehaviour
     public double GetTimeSeconds() => m_netTime;
     public void SetNetTime(double time) => m_netTime = time;
     public long GetUID() => m_uid;
-    public bool IsServer() => true;
 }
 
 public class ZRoutedRpc
@@ -82,8 +81,6 @@ public class ZPackage
     }
 
     public byte[] GetArray() => m_stream.ToArray();
-    public int Size() => (int)m_stream.Length;
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     public void Write(int data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
@@ -97,7 +94,6 @@ public class ZPackage
     public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public double ReadDouble() => m_reader.ReadDouble();
-    public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
 }
@@ -109,21 +105,13 @@ public class ZDO
 
     public ZDO(long owner) => m_owner = owner;
 
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == (ZNet.instance != null ? ZNet.instance.GetUID() : 0);
 
     public void Set(string name, long value) => m_values[name.GetStableHashCode()] = value;
-    public void Set(string name, float value) => m_values[name.GetStableHashCode()] = value;
-    public void Set(string name, int value) => m_values[name.GetStableHashCode()] = value;
     public void Set(string name, bool value) => m_values[name.GetStableHashCode()] = value;
-    public void Set(string name, string value) => m_values[name.GetStableHashCode()] = value;
 
     public long GetLong(string name, long defaultValue = 0) => Get(name, defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => Get(name, defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => Get(name, defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => Get(name, defaultValue);
-    public string GetString(string name, string defaultValue = "") => Get(name, defaultValue);
 
     private T Get<T>(string name, T defaultValue)
         => m_values.TryGetValue(name.GetStableHashCode(), out object v) && v is T t ? t : defaultValue;

@@ -18,8 +18,6 @@ public class PlayerProfile
         m_playerID = id;
     }
 
-    public string GetName() => m_playerName;
-
     public void SavePlayerData(Player player)
     {
         ZPackage pkg = new ZPackage();

@@ -18,7 +18,7 @@ public static class Utils
 public class Heightmap : MonoBehaviour
 {
     [Flags]
-    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
+    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, Mistlands = 512 }
 
     private static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
     public Biome m_biome = Biome.Meadows;

@@ -13,9 +13,9 @@ namespace Jotunn
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod }
-    public enum VersionStrictness { None, Major, Minor, Patch }
-    public enum AdminOnlyStrictness { IfOnServer, Always }
+    public enum CompatibilityLevel { EveryoneMustHaveMod }
+    public enum VersionStrictness { Minor }
+    public enum AdminOnlyStrictness { Always }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
