@@ -26,17 +26,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        [Flags]
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        public BepInDependency(string DependencyGUID) { }
     }
 
     public static class Paths
@@ -45,11 +35,7 @@ namespace BepInEx
         public static string ConfigPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
     }
 
-    public class PluginInfo
-    {
-        public BepInPlugin Metadata { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
-    }
+    public class PluginInfo { }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
     {
@@ -57,7 +43,7 @@ namespace BepInEx
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             if (meta == null) throw new InvalidOperationException(GetType().FullName + " has no [BepInPlugin] attribute.");
-            Info = new PluginInfo { Metadata = meta, Instance = this };
+            Info = new PluginInfo();
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
         }

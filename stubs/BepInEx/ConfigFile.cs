@@ -21,8 +21,6 @@ namespace BepInEx.Configuration
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
         readonly Dictionary<ConfigDefinition, string> orphans = new Dictionary<ConfigDefinition, string>();
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
@@ -32,7 +30,6 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         /// <summary>Raised after any entry's value changed, after the entry's own SettingChanged.</summary>
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
@@ -63,9 +60,9 @@ namespace BepInEx.Configuration
             if (orphans.TryGetValue(configDefinition, out text))
             {
                 orphans.Remove(configDefinition);
-                entry.SetSerializedValue(text, false);
+                entry.SetSerializedValue(text);
             }
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
@@ -90,10 +87,10 @@ namespace BepInEx.Configuration
             {
                 var entry = entries.FirstOrDefault(e => e.Definition.Equals(kv.Key));
                 if (entry == null) orphans[kv.Key] = kv.Value;
-                else if (entry.SetSerializedValue(kv.Value, false) && !changed.Contains(entry)) changed.Add(entry);
+                else if (entry.SetSerializedValue(kv.Value) && !changed.Contains(entry)) changed.Add(entry);
             }
             // A clamped value goes back into the file.
-            if (changed.Count > 0 && SaveOnConfigSet) Save();
+            if (changed.Count > 0) Save();
             foreach (var entry in changed) OnSettingChanged(entry, false);
         }
 
@@ -120,7 +117,7 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged(ConfigEntryBase entry, bool save)
         {
-            if (save && SaveOnConfigSet) Save();
+            if (save) Save();
             var args = new SettingChangedEventArgs(entry);
             entry.RaiseSettingChanged(args);
             SettingChanged?.Invoke(this, args);
@@ -148,7 +145,6 @@ namespace BepInEx.Configuration
         public string Key { get; }
 
         public bool Equals(ConfigDefinition other) { return other != null && Section == other.Section && Key == other.Key; }
-        public override bool Equals(object obj) { return Equals(obj as ConfigDefinition); }
         public override int GetHashCode() { return Section.GetHashCode() * 31 + Key.GetHashCode(); }
         public override string ToString() { return Section + "." + Key; }
     }
@@ -159,12 +155,10 @@ namespace BepInEx.Configuration
         {
             Description = description ?? throw new ArgumentNullException(nameof(description));
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public sealed class SettingChangedEventArgs : EventArgs
@@ -192,14 +186,12 @@ namespace BepInEx.Configuration
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
         public object DefaultValue { get; }
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
 
         public string GetSerializedValue() { return TomlTypeConverter.ConvertToString(BoxedValue, SettingType); }
 
-        public void SetSerializedValue(string value) { SetSerializedValue(value, true); }
-
-        /// <summary>Sets the value from file text; with notify false, only reports whether it changed.</summary>
-        internal bool SetSerializedValue(string value, bool notify)
+        /// <summary>Sets the value from file text without events; reports whether it changed.</summary>
+        internal bool SetSerializedValue(string value)
         {
             object parsed;
             try { parsed = TomlTypeConverter.ConvertToValue(value, SettingType); }
@@ -209,9 +201,7 @@ namespace BepInEx.Configuration
                     + e.Message + "; Value: " + value);
                 return false;
             }
-            if (!SetSilently(parsed)) return false;
-            if (notify) ConfigFile.OnSettingChanged(this, true);
-            return true;
+            return SetSilently(parsed);
         }
 
         /// <summary>Stores the clamped value without events; returns whether it changed.</summary>
@@ -247,7 +237,7 @@ namespace BepInEx.Configuration
         /// <summary>Raised with a SettingChangedEventArgs when Value changes.</summary>
         public event EventHandler SettingChanged;
 
-        /// <summary>Setting clamps; a change saves the file (SaveOnConfigSet) and raises SettingChanged.</summary>
+        /// <summary>Setting clamps; a change saves the file and raises SettingChanged.</summary>
         public T Value
         {
             get { return current; }
@@ -257,7 +247,6 @@ namespace BepInEx.Configuration
         public override object BoxedValue
         {
             get { return Value; }
-            set { Value = (T)value; }
         }
 
         internal override bool SetSilently(object newValue)
@@ -277,7 +266,6 @@ namespace BepInEx.Configuration
 
         public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -299,8 +287,6 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-
-        public override bool IsValid(object value) { return MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0; }
 
         public override string ToDescriptionString()
         {

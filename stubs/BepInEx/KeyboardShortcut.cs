@@ -25,19 +25,10 @@ namespace BepInEx.Configuration
         /// <summary>True on the frame the main key goes down while every modifier is held.</summary>
         public bool IsDown() { return MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey); }
 
-        /// <summary>True while the main key and every modifier are held.</summary>
-        public bool IsPressed() { return MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey); }
-
         public string Serialize() { return string.Join(" + ", new[] { MainKey }.Concat(Modifiers)); }
         public override string ToString() { return Serialize(); }
 
-        /// <summary>Reads "Key + Modifier + ..."; text that names no key gives Empty.</summary>
-        public static KeyboardShortcut Deserialize(string str)
-        {
-            try { return Parse(str); }
-            catch (ArgumentException) { return Empty; }
-        }
-
+        /// <summary>Reads "Key + Modifier + ..."; empty text gives Empty.</summary>
         internal static KeyboardShortcut Parse(string str)
         {
             var keys = (str ?? "").Split('+').Select(s => s.Trim()).Where(s => s.Length > 0)

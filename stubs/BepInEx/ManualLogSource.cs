@@ -6,8 +6,7 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug
+        Error = 2, Warning = 4, Info = 16, Debug = 32,
     }
 
     public class LogEventArgs : EventArgs
@@ -32,9 +31,6 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        /// <summary>Raised for each line of this source.</summary>
-        public event EventHandler<LogEventArgs> LogEvent;
-
         /// <summary>Raised for each line of every source, so a host hears lines logged before it could reach the source.</summary>
         public static event EventHandler<LogEventArgs> AnyLogEvent;
 
@@ -42,14 +38,11 @@ namespace BepInEx.Logging
         {
             var e = new LogEventArgs(data, level, this);
             System.Console.WriteLine(e.ToString());
-            LogEvent?.Invoke(this, e);
             AnyLogEvent?.Invoke(this, e);
         }
 
-        public void LogFatal(object data) { Log(LogLevel.Fatal, data); }
         public void LogError(object data) { Log(LogLevel.Error, data); }
         public void LogWarning(object data) { Log(LogLevel.Warning, data); }
-        public void LogMessage(object data) { Log(LogLevel.Message, data); }
         public void LogInfo(object data) { Log(LogLevel.Info, data); }
         public void LogDebug(object data) { Log(LogLevel.Debug, data); }
     }

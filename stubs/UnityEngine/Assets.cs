@@ -3,9 +3,9 @@ using System;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum FilterMode { Bilinear = 1, Trilinear }
 
     public class Texture : Object
     {
@@ -16,17 +16,14 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
 
-    // Pixels are kept (transparent until set), so SetPixel / GetPixel round-trip.
+    // Pixels are kept once set.
     public sealed class Texture2D : Texture
     {
         Color[] m_pixels;
-        public TextureFormat format { get; private set; }
-        public bool isReadable { get; internal set; } = true;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            format = textureFormat;
             Resize(width, height);
         }
 
@@ -44,9 +41,7 @@ namespace UnityEngine
             m_pixels ??= new Color[m_width * m_height];
             m_pixels[Index(x, y)] = color;
         }
-        public Color GetPixel(int x, int y) => m_pixels == null || m_width <= 0 || m_height <= 0 ? Color.clear : m_pixels[Index(x, y)];
         public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
     }
 
     public static class ImageConversion
@@ -63,10 +58,8 @@ namespace UnityEngine
             int w = BigEndian(data, 16), h = BigEndian(data, 20);
             if (w <= 0 || h <= 0) return false;
             tex.Resize(w, h);
-            tex.isReadable = !markNonReadable;
             return true;
         }
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
 
         static int BigEndian(byte[] d, int i) => (d[i] << 24) | (d[i + 1] << 16) | (d[i + 2] << 8) | d[i + 3];
     }
@@ -74,25 +67,19 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         Sprite() { }
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite();
     }
 
-    public sealed class Font : Object
-    {
-        public Font() { }
-        public Font(string name) { this.name = name; }
-    }
+    public sealed class Font : Object { }
 
-    public class Animator : Behaviour
+    public class Animator : Component
     {
         public float speed { get; set; } = 1f;
     }
 
-    public enum ParticleSystemForceFieldShape { Sphere, Hemisphere, Cylinder, Box }
+    public enum ParticleSystemForceFieldShape { Sphere }
 
-    public class ParticleSystemForceField : Behaviour
+    public class ParticleSystemForceField : Component
     {
         public ParticleSystemForceFieldShape shape { get; set; }
         public float startRange { get; set; }
@@ -103,10 +90,10 @@ namespace UnityEngine
         public float directionZ { get; set; }
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     [RequireComponent(typeof(RectTransform))]
-    public sealed class Canvas : Behaviour
+    public sealed class Canvas : Component
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }

@@ -5,16 +5,15 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum TextClipping { Overflow, Clip }
+    public enum ScaleMode { StretchToFill }
+    public enum FontStyle { Normal, Bold, Italic }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleCenter = 4 }
+    public enum TextClipping { Clip = 1 }
 
     public class GUIContent
     {
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
-        public string text { get; set; }
+        public string text { get; }
     }
 
     public class GUIStyleState
@@ -41,9 +40,9 @@ namespace UnityEngine
         public bool richText { get; set; }
         public TextClipping clipping { get; set; }
         public Font font { get; set; }
-        public GUIStyleState normal { get; set; } = new GUIStyleState();
-        public GUIStyleState hover { get; set; } = new GUIStyleState();
-        public GUIStyleState active { get; set; } = new GUIStyleState();
+        public GUIStyleState normal { get; } = new GUIStyleState();
+        public GUIStyleState hover { get; } = new GUIStyleState();
+        public GUIStyleState active { get; } = new GUIStyleState();
 
         static readonly Regex Tags = new Regex("<[^>]*>");
 
@@ -78,9 +77,9 @@ namespace UnityEngine
 
     public sealed class GUISkin : ScriptableObject
     {
-        public GUIStyle label { get; set; } = new GUIStyle { wordWrap = true, richText = true };
-        public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter };
-        public GUIStyle box { get; set; } = new GUIStyle { alignment = TextAnchor.UpperCenter, wordWrap = true };
+        public GUIStyle label { get; } = new GUIStyle { wordWrap = true, richText = true };
+        public GUIStyle button { get; } = new GUIStyle { alignment = TextAnchor.MiddleCenter };
+        public GUIStyle box { get; } = new GUIStyle { alignment = TextAnchor.UpperCenter, wordWrap = true };
         public GUISkin()
         {
             label.normal.textColor = button.normal.textColor = box.normal.textColor = new Color(0.9f, 0.9f, 0.9f);
@@ -97,7 +96,6 @@ namespace UnityEngine
             public Texture Texture;
             public Rect Screen;
             public bool IsButton;
-            public override string ToString() => Kind + " " + Screen + " " + (Text ?? Texture?.name);
         }
 
         static GUISkin s_skin;
@@ -107,7 +105,6 @@ namespace UnityEngine
         public static GUISkin skin
         {
             get { if (!s_skin) s_skin = ScriptableObject.CreateInstance<GUISkin>(); return s_skin; }
-            set => s_skin = value;
         }
         public static Color color { get; set; } = Color.white;
         public static int depth { get; set; }
@@ -123,7 +120,6 @@ namespace UnityEngine
         internal static void BeginPass() { s_drawn = new List<DrawnItem>(); depth = 0; }
         internal static void ResetState() { matrix = Matrix4x4.identity; color = Color.white; }
         internal static void EndPass() => s_click = null;
-        internal static void Clear() { BeginPass(); ResetState(); s_click = null; s_skin = null; }
 
         static Rect ToScreen(Rect r)
         {
@@ -139,17 +135,11 @@ namespace UnityEngine
             return d;
         }
 
-        public static void Label(Rect position, string text) => Label(position, text, skin.label);
-        public static void Label(Rect position, GUIContent content) => Label(position, content?.text, skin.label);
         public static void Label(Rect position, GUIContent content, GUIStyle style) => Label(position, content?.text, style);
         public static void Label(Rect position, string text, GUIStyle style) => Add("label", position, text ?? "", null);
 
-        public static void Box(Rect position, string text) => Box(position, text, skin.box);
         public static void Box(Rect position, string text, GUIStyle style) => Add("box", position, text ?? "", null);
 
-        public static bool Button(Rect position, string text) => Button(position, text, skin.button);
-        public static bool Button(Rect position, GUIContent content) => Button(position, content?.text, skin.button);
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) => Button(position, content?.text, style);
         public static bool Button(Rect position, string text, GUIStyle style)
         {
             var d = Add("button", position, text ?? "", null);

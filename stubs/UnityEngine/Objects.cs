@@ -11,17 +11,14 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61,
+        HideAndDontSave = 61,
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        public Type m_Type0;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) { m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) { m_Type2 = requiredComponent3; }
     }
 
     public class Object
@@ -35,7 +32,7 @@ namespace UnityEngine
         string m_name = "";
         internal bool m_destroyed;
         // Lifecycle state; it lives here so that Instantiate's field copy never touches it.
-        internal bool m_awoken, m_enabledNow, m_started;
+        internal bool m_awoken, m_started;
 
         public Object() { Register(); }
 
@@ -52,7 +49,6 @@ namespace UnityEngine
             set { if (this is Component c && !(c.m_gameObject is null)) c.m_gameObject.m_name = value; else m_name = value; }
         }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => m_id;
 
         // A destroyed object compares equal to null, as in Unity.
         public static bool operator ==(Object x, Object y)
@@ -65,7 +61,6 @@ namespace UnityEngine
         public static implicit operator bool(Object exists) => !(exists is null) && !exists.m_destroyed;
         public override bool Equals(object other) => other is Object o ? this == o : other is null && m_destroyed;
         public override int GetHashCode() => m_id;
-        public override string ToString() => name + " (" + GetType().FullName + ")";
 
         public static void DontDestroyOnLoad(Object target) { }
 
@@ -75,7 +70,6 @@ namespace UnityEngine
         {
             if (obj) s_pending.Add((obj, Time.time + Math.Max(0f, t)));
         }
-        public static void DestroyImmediate(Object obj) => DestroyNow(obj);
 
         internal static void RunPendingDestroys(float now)
         {
@@ -124,20 +118,10 @@ namespace UnityEngine
             if (s_live.TryGetValue(m_id, out var o) && ReferenceEquals(o, this)) s_live.Remove(m_id);
         }
 
-        internal static void ResetAll()
-        {
-            s_pending.Clear();
-            foreach (var go in s_live.Values.OfType<GameObject>().Where(g => g.transform.m_parent is null).ToArray()) DestroyNow(go);
-            foreach (var o in s_live.Values.ToArray()) DestroyNow(o);
-            foreach (var o in s_live.Values.ToArray()) o.Kill();
-            s_pending.Clear();
-        }
-
         // ---- Instantiate -------------------------------------------------------------------
 
         public static T Instantiate<T>(T original) where T : Object => Clone(original, null, true, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, null, true, position);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Clone(original, parent, worldPositionStays, null);
 
         static T Clone<T>(T original, Transform parent, bool worldStays, Vector3? position) where T : Object
@@ -198,14 +182,14 @@ namespace UnityEngine
             return o;
         }
 
-        // Copies what Unity serialises: the public (or [SerializeField]) fields declared below `stop` whose type it can
+        // Copies what Unity serialises: the public fields declared below `stop` whose type it can
         // store. References into the copied hierarchy are remapped; arrays, lists and [Serializable] classes are copied,
         // and other fields (dictionaries, delegates, plain classes) keep what the clone's constructor gave them.
         static void CopyFields(object from, object to, Type stop, Dictionary<Object, Object> map)
         {
             for (Type t = from.GetType(); t != stop && t != typeof(object); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)) && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && Serialized(f.FieldType))
+                    if (!f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)) && f.IsPublic && Serialized(f.FieldType))
                         f.SetValue(to, Remap(f.GetValue(from), map));
         }
 
@@ -244,7 +228,6 @@ namespace UnityEngine
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.s_live.Values.OfType<T>().ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.s_live.Values.Where(type.IsInstanceOfType).ToArray();
     }
 
     public sealed class GameObject : Object
@@ -253,7 +236,6 @@ namespace UnityEngine
         internal bool m_activeSelf = true;
         Transform m_transform;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -265,7 +247,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => m_activeSelf && (m_transform.m_parent is null || m_transform.m_parent.gameObject.activeInHierarchy);
 
@@ -280,8 +261,7 @@ namespace UnityEngine
         public Component AddComponent(Type componentType)
         {
             foreach (RequireComponent rc in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                    if (req != null && GetComponent(req) is null) AddComponent(req);
+                if (GetComponent(rc.m_Type0) is null) AddComponent(rc.m_Type0);
             var c = AddComponentRaw(componentType);
             Lifecycle.Refresh(this);
             return c;
@@ -312,7 +292,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => m_components.FirstOrDefault(type.IsInstanceOfType);
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-        public T[] GetComponents<T>() => m_components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => Tree(this, includeInactive).OfType<T>().FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Tree(this, includeInactive).OfType<T>().ToArray();
         public T GetComponentInParent<T>(bool includeInactive = false)
@@ -340,26 +319,12 @@ namespace UnityEngine
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject?.transform;
 
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentInParent<T>(includeInactive);
     }
 
-    public class Behaviour : Component
-    {
-        bool m_enabled = true;
-        public bool enabled
-        {
-            get => m_enabled;
-            set { if (m_enabled == value) return; m_enabled = value; if (!(m_gameObject is null)) Lifecycle.Refresh(this); }
-        }
-        public bool isActiveAndEnabled => m_enabled && m_gameObject != null && m_gameObject.activeInHierarchy;
-    }
-
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     public class ScriptableObject : Object
     {
@@ -372,7 +337,7 @@ namespace UnityEngine
         }
     }
 
-    // Unity's messages (Awake, OnEnable, Start, Update, ...), found by reflection as Unity does.
+    // Unity's messages (Awake, Start, Update, OnGUI, OnDestroy), found by reflection as Unity does.
     internal static class Lifecycle
     {
         static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
@@ -403,26 +368,20 @@ namespace UnityEngine
         internal static void Wake(Object o)
         {
             if (!o.m_awoken) { o.m_awoken = true; Call(o, "Awake"); }
-            if (!o.m_enabledNow && !o.m_destroyed) { o.m_enabledNow = true; Call(o, "OnEnable"); }
         }
 
         internal static void Shutdown(Object o)
         {
-            if (o.m_enabledNow) { o.m_enabledNow = false; Call(o, "OnDisable"); }
             if (o.m_awoken) Call(o, "OnDestroy");
         }
 
         // Brings a component's state in line with its object: Awake the first time it is active
-        // in the hierarchy, then OnEnable / OnDisable as it is switched on and off.
+        // in the hierarchy.
         internal static void Refresh(Component c)
         {
             if (c.m_destroyed) return;
             bool active = c.m_gameObject.activeInHierarchy;
             if (active && !c.m_awoken) { c.m_awoken = true; Call(c, "Awake"); }
-            bool want = c.m_awoken && !c.m_destroyed && c.m_gameObject.activeInHierarchy && (!(c is Behaviour b) || b.enabled);
-            if (want == c.m_enabledNow) return;
-            c.m_enabledNow = want;
-            Call(c, want ? "OnEnable" : "OnDisable");
         }
 
         internal static void Refresh(GameObject go)
@@ -431,10 +390,4 @@ namespace UnityEngine
             foreach (var child in go.transform.m_children.ToArray()) Refresh(child.gameObject);
         }
     }
-}
-
-namespace UnityEngine
-{
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
 }

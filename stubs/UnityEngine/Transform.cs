@@ -1,12 +1,11 @@
 // Stand-in for part of UnityEngine (Transform, RectTransform), written for this project.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     // Position only: no rotation or scale.
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Vector3 m_localPosition;
         internal Transform m_parent;
@@ -19,7 +18,7 @@ namespace UnityEngine
             set => m_localPosition = m_parent is null ? value : value - m_parent.position;
         }
 
-        public Transform parent { get => m_parent; set => SetParent(value, true); }
+        public Transform parent { get => m_parent; }
         public int childCount => m_children.Count;
         public Transform GetChild(int index)
         {
@@ -39,7 +38,6 @@ namespace UnityEngine
             return t;
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (!p) p = null;
@@ -53,8 +51,6 @@ namespace UnityEngine
             if (worldPositionStays) position = world;
             Lifecycle.Refresh(gameObject);
         }
-
-        public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
 
         // Used by Instantiate: copies this object's own layout, not its place in the hierarchy.
         internal virtual void CopyLayout(Transform from) => m_localPosition = from.m_localPosition;

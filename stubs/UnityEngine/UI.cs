@@ -9,19 +9,14 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
     }
 
-    public class Image : Graphic
-    {
-        public Sprite sprite { get; set; }
-    }
+    public class Image : Graphic { }
 
     public class GraphicRaycaster : MonoBehaviour { }
 
     public class Slider : MonoBehaviour
     {
         float m_Value, m_MinValue, m_MaxValue = 1f;
-        public float minValue { get => m_MinValue; set { m_MinValue = value; this.value = m_Value; } }
-        public float maxValue { get => m_MaxValue; set { m_MaxValue = value; this.value = m_Value; } }
-        // The value is kept between minValue and maxValue, as in Unity.
+        // The value is kept between the minimum and the maximum (0 and 1), as in Unity.
         public float value { get => m_Value; set => m_Value = Mathf.Clamp(value, m_MinValue, m_MaxValue); }
     }
 
