@@ -255,11 +255,7 @@ public class Player : Humanoid
         }
     }
 
-    public bool TakeInput()
-    {
-        return !(Chat.instance != null && Chat.instance.HasFocus()) && !Console.IsVisible() && !Menu.IsVisible()
-            && !InventoryGui.IsVisible() && !TextInput.IsVisible() && !Minimap.IsOpen();
-    }
+    public bool TakeInput() => PlayerController.NoWindowHasKeyboard();
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {

@@ -333,7 +333,7 @@ public class GameCamera : MonoBehaviour
     /// <summary>In play the mouse steers the camera, so the cursor is locked and hidden; on any window it is freed.</summary>
     public void UpdateMouseCapture()
     {
-        bool free = Player.m_localPlayer == null || InventoryGui.IsVisible() || Menu.IsVisible() || Console.IsVisible() || Minimap.IsOpen();
+        bool free = Player.m_localPlayer == null || !PlayerController.NoWindowHasKeyboard();
         Cursor.lockState = free ? CursorLockMode.None : CursorLockMode.Locked;
         Cursor.visible = free;
     }
@@ -341,7 +341,10 @@ public class GameCamera : MonoBehaviour
 
 public class PlayerController : MonoBehaviour
 {
-    public bool TakeInput()
+    public bool TakeInput() => NoWindowHasKeyboard();
+
+    /// <summary>True unless the chat has focus or a window that takes the keyboard is open.</summary>
+    public static bool NoWindowHasKeyboard()
     {
         return !(Chat.instance != null && Chat.instance.HasFocus()) && !Console.IsVisible() && !Menu.IsVisible()
             && !TextInput.IsVisible() && !InventoryGui.IsVisible() && !Minimap.IsOpen();

@@ -58,7 +58,7 @@ namespace UnityEngine
     {
         static HashSet<KeyCode> s_pressed = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>();
 
-        // Host side: these keys go down for the next frame only (and come up the frame after).
+        // Host side: these keys are down during the next frame only.
         public static void Press(params KeyCode[] keys) => s_pressed.UnionWith(keys);
 
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);

@@ -130,7 +130,7 @@ namespace UnityEngine
             GameObject srcGo = original as GameObject ?? (original as Component)?.gameObject;
             if (srcGo is null)
             {
-                // A plain object (ScriptableObject, texture, ...): a shallow copy of its fields.
+                // A plain object (ScriptableObject, texture, ...): a copy of what Unity serialises of it.
                 var copy = Create(original.GetType());
                 CopyFields(original, copy, typeof(Object), null);
                 copy.name = original.name + "(Clone)";
