@@ -52,6 +52,7 @@ namespace OriginalRaces
     internal void Update()
     {
       var p = Player.m_localPlayer;
+      if (p == null) promptDelay = -1f;
       if (p != null)
       {
         // Creator screens are never left open once a local player exists.
@@ -77,6 +78,7 @@ namespace OriginalRaces
           promptDelay -= Time.deltaTime;
           if (promptDelay <= 0f) { prompted = p; promptDelay = -1f; mode = Mode.World; Open = true; }
         }
+        else promptDelay = -1f;
       }
       else if (mode != Mode.Creator && !(mode == Mode.Detail && back == Mode.Creator))
       {

@@ -94,8 +94,28 @@ namespace OriginalRaces.Tests
             Engine.Run(5f);
             Assert.False(RaceMenu.Open);
             Object.Destroy(p.gameObject);
-            Host.Spawn(new PlayerProfile("C", 3), Vector3.zero);
+            p = Host.Spawn(new PlayerProfile("C", 3), Vector3.zero);
             Engine.Run(4.1f);
+            Assert.True(RaceMenu.Open);
+
+            // A countdown stopped by a race chosen on F9, or by leaving, starts over for the next player.
+            Host.Click("Decide later");
+            Object.Destroy(p.gameObject);
+            p = Host.Spawn(new PlayerProfile("D", 4), Vector3.zero);
+            Engine.Run(1.5f);
+            Press(KeyCode.F9);
+            Host.Click("Choose", "Frostborn");
+            Object.Destroy(p.gameObject);
+            Engine.Frame();
+            p = Host.Spawn(new PlayerProfile("E", 5), Vector3.zero);
+            Engine.Run(3.9f);
+            Assert.False(RaceMenu.Open);
+            Object.Destroy(p.gameObject);
+            Engine.Run(1f);
+            Host.Spawn(new PlayerProfile("F", 6), Vector3.zero);
+            Engine.Run(3.9f);
+            Assert.False(RaceMenu.Open);
+            Engine.Run(0.2f);
             Assert.True(RaceMenu.Open);
         }
 
