@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using BepInEx;
 
@@ -13,7 +14,7 @@ namespace OriginalRaces
         // Ticks the race must be continuously present before the record is deleted as spent.
         private const float SettleSeconds = 60f;
 
-        private static float keptFor;
+        private static readonly Dictionary<string, float> keptFor = new Dictionary<string, float>();
 
         private static string Dir
         {
@@ -70,19 +71,20 @@ namespace OriginalRaces
             {
                 // Counts Tick calls, not elapsed time, so deletion happens on the 60th consecutive
                 // present call.
-                keptFor += 1f;
-                if (keptFor >= SettleSeconds)
+                keptFor.TryGetValue(path, out float kept);
+                keptFor[path] = kept += 1f;
+                if (kept >= SettleSeconds)
                 {
                     // If deletion fails, the count still resets, so another 60 present calls pass
                     // before retrying.
                     try { File.Delete(path); } catch { }
-                    keptFor = 0f;
+                    keptFor[path] = 0f;
                 }
                 return;
             }
 
             // Restarts the count so presence must be uninterrupted.
-            keptFor = 0f;
+            keptFor[path] = 0f;
             RaceDef race = Races.Get(File.ReadAllText(path).Trim());
             // An unknown id keeps the record, retried every tick.
             if (race == null) return;

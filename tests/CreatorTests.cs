@@ -187,6 +187,17 @@ namespace OriginalRaces.Tests
             Assert.True(File.Exists(Record("eir")));
             Ticks(1);
             Assert.False(File.Exists(Record("eir")));
+
+            // Each record has its own count: 40 ticks of Eir's leave the next character's record its 60.
+            File.WriteAllText(Record("eir"), "wildwood");
+            Ticks(40);
+            Object.Destroy(p.gameObject);
+            Effects.SetRace(Host.Spawn(new PlayerProfile("Ask", 8), Vector3.zero), Races.Get("ashkin"));
+            File.WriteAllText(Record("ask"), "ashkin");
+            Ticks(59);
+            Assert.True(File.Exists(Record("ask")));
+            Ticks(1);
+            Assert.False(File.Exists(Record("ask")));
         }
 
         [Fact]
