@@ -94,6 +94,7 @@ namespace OriginalRaces
             {
                 if (mirrored) { AdrenalineField(p) = 0f; mirrored = false; }
                 Adrenaline = 0f; stacks = 0; streak = 0;
+                if (raging) p.GetSEMan().RemoveStatusEffect(rage.NameHash(), true);
                 raging = false;
                 return;
             }

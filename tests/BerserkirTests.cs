@@ -208,6 +208,7 @@ namespace OriginalRaces.Tests
             Effects.SetRace(p, Races.Get("dwegir"));
             Engine.Frame();
             Assert.Equal(0f, Field(p));
+            Assert.False(p.GetSEMan().HaveStatusEffect("RotR_BerserkirRage".GetStableHashCode()));
             Assert.Equal(new Vector2(10f, -5f), Hud.instance.m_adrenalineBarRoot.anchoredPosition);
         }
 
