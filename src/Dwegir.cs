@@ -20,6 +20,7 @@ namespace OriginalRaces
         private static Player pouchOwner;
         private static InventoryGrid pouchGrid;
         private static HashSet<ItemDrop.ItemData> before;
+        private static int upgradeQuality;
 
         private static bool IsDwegir(Player p) => p != null && Effects.Is(p, r => r.Pouch);
 
@@ -117,11 +118,13 @@ namespace OriginalRaces
         [HarmonyPatch(typeof(InventoryGui), "DoCrafting")]
         private static class Craft
         {
-            private static void Prefix(Player player)
+            private static void Prefix(InventoryGui __instance, Player player)
             {
                 // This snapshot of item references lets the postfix treat anything not in it as
                 // newly made.
                 before = player != null ? new HashSet<ItemDrop.ItemData>(player.GetInventory().GetAllItems()) : null;
+                // A craft that aborts (missing materials) leaves the upgrade item's quality as it was.
+                upgradeQuality = CraftUpgrade(__instance) != null ? CraftUpgrade(__instance).m_quality : 0;
             }
 
             [HarmonyPriority(Priority.Low)]
@@ -137,8 +140,8 @@ namespace OriginalRaces
                 }
                 ItemDrop.ItemData upgraded = CraftUpgrade(__instance);
                 // An upgrade changes the existing item in place, so it is not new and is taken
-                // from the GUI field instead.
-                if (upgraded != null && !crafted.Contains(upgraded)) crafted.Add(upgraded);
+                // from the GUI field instead, once its quality has risen.
+                if (upgraded != null && upgraded.m_quality > upgradeQuality && !crafted.Contains(upgraded)) crafted.Add(upgraded);
 
                 foreach (ItemDrop.ItemData item in crafted)
                 {

@@ -153,8 +153,8 @@ namespace OriginalRaces
             SetEffect(seman, starlit, starlitWant, "Starlit Hunt");
 
             // Only the vanilla Cold and Wet statuses are removed.
-            if (race != null && race.Id == "frostborn") seman.RemoveStatusEffect(SEMan.s_statusEffectCold, true);
-            if (race != null && race.Id == "mirewalkers") seman.RemoveStatusEffect(SEMan.s_statusEffectWet, true);
+            if (Plugin.HomelandBonuses.Value && race != null && race.Id == "frostborn") seman.RemoveStatusEffect(SEMan.s_statusEffectCold, true);
+            if (Plugin.HomelandBonuses.Value && race != null && race.Id == "mirewalkers") seman.RemoveStatusEffect(SEMan.s_statusEffectWet, true);
 
             // Any other kin, or leaving the Mistlands, destroys the demister.
             UpdateDemister(p, allowed && race.Id == "runeblood" && AtHome(p, race));

@@ -493,7 +493,7 @@ namespace OriginalRaces
       float bx = panel.x + 30;
       if (mine)
       {
-        if (GUI.Button(new Rect(bx, btnTop, 260, 40), "Compare all races", sButton)) mode = Mode.World;
+        if (GUI.Button(new Rect(bx, btnTop, 260, 40), "Compare all races", sButton)) mode = back;
       }
       else
       {
