@@ -208,10 +208,10 @@ namespace OriginalRaces
     {
       if (!Open)
       {
-        var fejdClosed = FejdStartup.instance;
+        var fs = FejdStartup.instance;
         // The button shows only while the creator has been opened, no one is in the world, and the
         // new-character panel is visible.
-        if (creatorActive && Player.m_localPlayer == null && fejdClosed != null && fejdClosed.m_newCharacterPanel != null && fejdClosed.m_newCharacterPanel.activeInHierarchy)
+        if (creatorActive && Player.m_localPlayer == null && fs != null && fs.m_newCharacterPanel != null && fs.m_newCharacterPanel.activeInHierarchy)
         {
           Styles();
           // Scales with screen height against 1080. At 1440 high, s is about 1.333 and the button
@@ -301,7 +301,7 @@ namespace OriginalRaces
 
       float rowY = 1010f;
       GUI.Label(new Rect(0, rowY, W, 26), "Race power: " + Plugin.PowerKey.Value + "     Race screen: " + Plugin.MenuKey.Value + "     Change race later: Shift+E at Eikthyr's Vegvisir", sFoot);
-      string noRace = current == null ? "Decide later" : "Close";
+      string closeText = current == null ? "Decide later" : "Close";
       if (mode == Mode.Respec)
       {
         if (GUI.Button(new Rect(840, rowY + 28, 240, 38), "Cancel", sButton)) Open = false;
@@ -309,11 +309,11 @@ namespace OriginalRaces
       else if (mode == Mode.World && current != null)
       {
         if (GUI.Button(new Rect(710, rowY + 28, 240, 38), "My race", sButton)) ShowDetail(current, Mode.World);
-        if (GUI.Button(new Rect(970, rowY + 28, 240, 38), noRace, sButton)) Open = false;
+        if (GUI.Button(new Rect(970, rowY + 28, 240, 38), closeText, sButton)) Open = false;
       }
       else
       {
-        if (GUI.Button(new Rect(840, rowY + 28, 240, 38), noRace, sButton)) Open = false;
+        if (GUI.Button(new Rect(840, rowY + 28, 240, 38), closeText, sButton)) Open = false;
       }
     }
 
@@ -348,17 +348,17 @@ namespace OriginalRaces
       // button. The bonus list differs per race.
       const float powerRowH = 46f, pad = 12f, pw = 150f;
       // The bottom block is laid out upward from the card's bottom edge. For a card at y 112 with
-      // height 433: btnY2 = 545 - 12 - 36 = 497, powerTop2 = 497 - 8 - 46 = 443, portraitBottom =
+      // height 433: btnY = 545 - 12 - 36 = 497, powerTop = 497 - 8 - 46 = 443, portraitBottom =
       // 421.
-      float btnY2 = r.yMax - pad - 36;
-      float powerTop2 = btnY2 - 8 - powerRowH;
-      float portraitBottom = powerTop2 - 22;
+      float btnY = r.yMax - pad - 36;
+      float powerTop = btnY - 8 - powerRowH;
+      float portraitBottom = powerTop - 22;
       Rect portrait = new Rect(x, y, pw, pw);
       GUI.DrawTexture(new Rect(portrait.x - 2, portrait.y - 2, portrait.width + 4, portrait.height + 4), tPortraitFrame);
       Texture2D pt = Portraits.Get(race.Id);
       if (pt != null) GUI.DrawTexture(portrait, pt, ScaleMode.StretchToFill);
-      float cx2 = portrait.xMax + 10f;
-      float cw2 = r.xMax - pad - cx2;
+      float linesX = portrait.xMax + 10f;
+      float linesW = r.xMax - pad - linesX;
       float linesBottom = portraitBottom - 4;
       var lines = Plugin.BonusLines(race);
       float cy = y;
@@ -366,17 +366,17 @@ namespace OriginalRaces
       foreach (var raw in lines)
       {
         var content = new GUIContent(Colorize(raw));
-        float th = sBonus.CalcHeight(content, cw2);
+        float th = sBonus.CalcHeight(content, linesW);
         bool last = shown == lines.Count - 1;
         // Every line but the last keeps 18 units free for the "+N more" label. The last line needs
         // no label and may use the full height.
         if (cy + th > linesBottom - (last ? 0 : 18)) break;
-        GUI.Label(new Rect(cx2, cy, cw2, th), content, sBonus);
+        GUI.Label(new Rect(linesX, cy, linesW, th), content, sBonus);
         cy += th + 1f;
         shown++;
       }
       if (shown < lines.Count)
-        GUI.Label(new Rect(cx2, cy, cw2, 18), "+" + (lines.Count - shown) + " more in Details", sMore);
+        GUI.Label(new Rect(linesX, cy, linesW, 18), "+" + (lines.Count - shown) + " more in Details", sMore);
       if (Plugin.HomelandBonuses.Value)
       {
         Homeland.Home home = Homeland.Of(race);
@@ -384,21 +384,20 @@ namespace OriginalRaces
       }
 
       GUI.color = new Color(1f, 1f, 1f, 0.06f);
-      GUI.DrawTexture(new Rect(x - 4, powerTop2 - 3, w + 8, powerRowH + 4), tLine);
+      GUI.DrawTexture(new Rect(x - 4, powerTop - 3, w + 8, powerRowH + 4), tLine);
       GUI.color = Color.white;
       Texture2D pwTex = Portraits.PowerTexture(race.Power);
       float pwX = x;
-      if (pwTex != null) { GUI.DrawTexture(new Rect(x, powerTop2, 40, 40), pwTex, ScaleMode.StretchToFill); pwX = x + 46; }
+      if (pwTex != null) { GUI.DrawTexture(new Rect(x, powerTop, 40, 40), pwTex, ScaleMode.StretchToFill); pwX = x + 46; }
       // Plugin.Cooldown is divided by 60 and rounded to whole minutes, so 600 shows as 10 min.
       string cdText = race.Cooldown > 0 ? Plugin.PowerKey.Value + ", " + Mathf.RoundToInt(Plugin.Cooldown(race) / 60f) + " min" : "automatic";
-      GUI.Label(new Rect(pwX, powerTop2, w - (pwX - x), 20), "<color=#" + Hex(ac) + ">" + race.PowerName + "</color>  <color=#b8a888>(" + cdText + ")</color>", sPowerName);
+      GUI.Label(new Rect(pwX, powerTop, w - (pwX - x), 20), "<color=#" + Hex(ac) + ">" + race.PowerName + "</color>  <color=#b8a888>(" + cdText + ")</color>", sPowerName);
       var powerLine = new GUIContent(Plugin.PowerText(race));
       float powerH = Mathf.Min(sPower.CalcHeight(powerLine, w - (pwX - x)), 26);
-      GUI.Label(new Rect(pwX, powerTop2 + 20f, w - (pwX - x), powerH), powerLine, sPower);
+      GUI.Label(new Rect(pwX, powerTop + 20f, w - (pwX - x), powerH), powerLine, sPower);
 
-      float btnY = r.yMax - pad - 36;
       if (GUI.Button(new Rect(x, btnY, 130, 36), "Details", sButton)) ShowDetail(race, mode);
-      Rect br = new Rect(r.xMax - 12 - 150, btnY, 150, 36);
+      Rect br = new Rect(r.xMax - pad - 150, btnY, 150, 36);
       // Locked buttons are drawn but their clicks are ignored.
       if (selected) GUI.Button(br, "Chosen", sButtonOff);
       else if (!canChoose) GUI.Button(br, "Choose", sButtonOff);
