@@ -267,7 +267,7 @@ namespace OriginalRaces
         // ---- the extra skills ----------------------------------------------------------------
 
         [HarmonyPatch(typeof(SEMan), "ModifySkillLevel")]
-        private static class ThirdSkill
+        private static class ExtraSkills
         {
             [HarmonyPriority(Priority.Low)]
             private static void Postfix(SEMan __instance, Skills.SkillType skill, ref float level)

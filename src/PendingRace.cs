@@ -12,7 +12,7 @@ namespace OriginalRaces
     internal static class PendingRace
     {
         // Ticks the race must be continuously present before the record is deleted as spent.
-        private const float SettleSeconds = 60f;
+        private const float SettleTicks = 60f;
 
         private static readonly Dictionary<string, float> keptFor = new Dictionary<string, float>();
 
@@ -51,7 +51,7 @@ namespace OriginalRaces
         }
 
         // Called for the local player. Makes the race present if it is missing, and keeps the
-        // record until it has stayed present for SettleSeconds ticks.
+        // record until it has stayed present for SettleTicks ticks.
         internal static void Tick(Player p)
         {
             string path;
@@ -73,7 +73,7 @@ namespace OriginalRaces
                 // present call.
                 keptFor.TryGetValue(path, out float kept);
                 keptFor[path] = kept += 1f;
-                if (kept >= SettleSeconds)
+                if (kept >= SettleTicks)
                 {
                     // If deletion fails, the count still resets, so another 60 present calls pass
                     // before retrying.

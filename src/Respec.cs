@@ -78,12 +78,11 @@ namespace OriginalRaces
                 p.Message(MessageHud.MessageType.Center, "You can change race again in " + Effects.FormatTime(left));
                 return false;
             }
-            // Here cost holds the coins the player carries, not the price.
-            int cost = CoinsOf(p);
-            if (cost < Cost)
+            int coins = CoinsOf(p);
+            if (coins < Cost)
             {
                 p.Message(MessageHud.MessageType.Center,
-                    "Changing race costs " + Cost + " coins (you have " + cost + ")");
+                    "Changing race costs " + Cost + " coins (you have " + coins + ")");
                 return false;
             }
             if (Cost > 0)
