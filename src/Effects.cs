@@ -1,4 +1,5 @@
 using HarmonyLib;
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
@@ -13,8 +14,8 @@ namespace OriginalRaces
         private const string FxRpc = "RotR_Fx";
 
         private static SE_Stats glacier, bogveil, recharge, hearthsong, deepDelve;
-        private static readonly System.Collections.Generic.Dictionary<string, SE_Stats> passives
-            = new System.Collections.Generic.Dictionary<string, SE_Stats>();
+        private static readonly Dictionary<string, SE_Stats> passives
+            = new Dictionary<string, SE_Stats>();
         private static bool hearthVfx;
 
         private static int lookTick;
@@ -69,7 +70,7 @@ namespace OriginalRaces
             glacier = NewSE("GlacierSkin", "Glacier Skin",
                 "Ice hardens over your skin.", "frostborn");
             glacier.m_speedModifier = -0.05f;
-            glacier.m_mods = new System.Collections.Generic.List<HitData.DamageModPair>
+            glacier.m_mods = new List<HitData.DamageModPair>
             {
                 new HitData.DamageModPair { m_type = HitData.DamageType.Slash, m_modifier = HitData.DamageModifier.Resistant },
                 new HitData.DamageModPair { m_type = HitData.DamageType.Pierce, m_modifier = HitData.DamageModifier.Resistant },
@@ -100,7 +101,7 @@ namespace OriginalRaces
             recharge = NewSE("Recharge", "Race power recharging",
                 "Your race power can be used again when this runs out.", "frostborn");
             recharge.m_cooldownIcon = true;
-            recharge.m_ttl = 60f; // the race log sets the real remaining time
+            recharge.m_ttl = 60f; // ShowRecharge sets the real remaining time
             Add(recharge);
             Add(Berserkir.BuildRage());
             Homeland.Register();
@@ -110,11 +111,10 @@ namespace OriginalRaces
         {
             // Drops the lines that the status effect's own fields below already cover (resistance,
             // regen, jump, the two skill bonuses), so they aren't listed twice.
-            System.Collections.Generic.List<string> lines = System.Linq.Enumerable.ToList(
-                System.Linq.Enumerable.Where(Plugin.BonusLines(r), l =>
+            List<string> lines = Plugin.BonusLines(r).Where(l =>
                     !l.EndsWith(" resistance") && !l.Contains(" regen") && !l.Contains("% jump")
-                    && !(r.Skill1 != 0 && l == "+" + Plugin.SkillBonus.Value + " " + Races.SkillName(r.Skill1))
-                    && !(r.Skill2 != 0 && l == "+" + Plugin.SkillBonus.Value + " " + Races.SkillName(r.Skill2))));
+                    && !(r.Skill1 != Skills.SkillType.None && l == "+" + Plugin.SkillBonus.Value + " " + Races.SkillName(r.Skill1))
+                    && !(r.Skill2 != Skills.SkillType.None && l == "+" + Plugin.SkillBonus.Value + " " + Races.SkillName(r.Skill2))).ToList();
             se.m_tooltip = r.Tagline + "\n"
                 + (r.Cooldown > 0f
                     ? "Power (" + Plugin.PowerKey.Value + "): " + r.PowerName
@@ -124,11 +124,11 @@ namespace OriginalRaces
             // changes.
             se.m_ttl = 0f;
             se.m_mods = r.Resist.HasValue
-                ? new System.Collections.Generic.List<HitData.DamageModPair>
+                ? new List<HitData.DamageModPair>
                   {
                       new HitData.DamageModPair { m_type = r.Resist.Value, m_modifier = HitData.DamageModifier.Resistant },
                   }
-                : new System.Collections.Generic.List<HitData.DamageModPair>();
+                : new List<HitData.DamageModPair>();
             // HealthRegen only acts as a flag here, and the amount comes from config. Example: 25
             // gives 1.25.
             se.m_healthRegenMultiplier = r.HealthRegen > 1f
@@ -142,9 +142,9 @@ namespace OriginalRaces
             se.m_homeItemStaminaUseModifier = r.ToolStamina
                 ? -Plugin.ToolStaminaPercent.Value / 100f : 0f;
             se.m_skillLevel = r.Skill1;
-            se.m_skillLevelModifier = r.Skill1 != 0 ? Plugin.SkillBonus.Value : 0f;
+            se.m_skillLevelModifier = r.Skill1 != Skills.SkillType.None ? Plugin.SkillBonus.Value : 0f;
             se.m_skillLevel2 = r.Skill2;
-            se.m_skillLevelModifier2 = r.Skill2 != 0 ? Plugin.SkillBonus.Value : 0f;
+            se.m_skillLevelModifier2 = r.Skill2 != Skills.SkillType.None ? Plugin.SkillBonus.Value : 0f;
         }
 
         // -------------------------------------------------------------- upkeep
@@ -468,13 +468,13 @@ namespace OriginalRaces
                 case PowerKind.Hearthsong:
                 {
                     // heal everyone standing close, then hang a regen over them
-                    var group = new System.Collections.Generic.List<Player>();
+                    var group = new List<Player>();
                     Player.GetPlayersInRange(p.transform.position, Plugin.HearthsongRadius.Value, group);
                     // The caster is always healed, even if the range query misses them.
                     if (!group.Contains(p)) group.Add(p);
                     // m_healthOverTime is the total over the 5 s duration, so the per-second rate
                     // equals HearthsongHps. Example: 4 gives 20.
-                    hearthsong.m_healthOverTime = Plugin.HearthsongHps.Value * 5f;
+                    hearthsong.m_healthOverTime = Plugin.HearthsongHps.Value * hearthsong.m_healthOverTimeDuration;
                     foreach (Player mate in group)
                     {
                         mate.Heal(mate.GetMaxHealth() * Plugin.HearthsongHealPercent.Value / 100f, true);
