@@ -1,4 +1,3 @@
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 

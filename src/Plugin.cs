@@ -5,7 +5,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
 

@@ -1,6 +1,3 @@
-using Jotunn.Managers;
-using UnityEngine;
-
 namespace OriginalRaces
 {
     /// <summary>

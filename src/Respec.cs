@@ -1,5 +1,4 @@
 using System;
-using Jotunn.Managers;
 using UnityEngine;
 
 namespace OriginalRaces
