@@ -28,7 +28,7 @@ namespace OriginalRaces
         /// </summary>
         public const string RacesOfValheimGuid = "com.nandor.racesofvalheim";
 
-        internal static Plugin I;
+        internal static Plugin Instance;
         internal static ManualLogSource Log;
         /// <summary>
         /// Set only in Start. While true, Update does nothing and OnGUI only draws the notice.
@@ -123,7 +123,7 @@ namespace OriginalRaces
 
         void Awake()
         {
-            I = this;
+            Instance = this;
             Log = Logger;
 
             PowerKey = Config.Bind("Keys", "Race power key", new KeyboardShortcut(KeyCode.G),

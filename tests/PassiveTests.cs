@@ -198,7 +198,7 @@ namespace OriginalRaces.Tests
             Assert.Equal(44f, p.GetBodyArmor());
             string cfg = Path.Combine(Play.ConfigDir, Plugin.GUID + ".cfg");
             File.WriteAllText(cfg, Regex.Replace(File.ReadAllText(cfg), @"(?m)^Light \(mods\) = .*$", "Light (mods) = ArmorIronChest"));
-            Plugin.I.Config.Reload();
+            Plugin.Instance.Config.Reload();
             Assert.Equal(-0.06f, p.GetEquipmentMovementModifier(), 5);
             Engine.Run(1.1f);
             Assert.True(Play.Logged("Armor classes: 5 of 105 listed"));

@@ -23,7 +23,7 @@ namespace OriginalRaces.Tests
         /// <summary>The plug-in started, a small world, and a local player of that race (null: none) after its first tick.</summary>
         internal static Player Arrive(string raceId, string name = "Tester")
         {
-            if (Plugin.I == null) Start();
+            if (Plugin.Instance == null) Start();
             Host.World();
             Player p = Host.Spawn(new PlayerProfile(name, 7), Vector3.zero);
             if (raceId != null) Effects.SetRace(p, Races.Get(raceId));
